@@ -3,6 +3,9 @@ using OpenTK.Mathematics;
 namespace FPS2.Combat;
 
 /// <summary>Short-lived visuals: sparks, trails, hitscan tracers.</summary>
+/// <summary>
+/// Life counts down against MaxLife, whose ratio can fade the effect.
+/// </summary>
 public struct Spark { public Vector3 Pos, Vel; public float Life, MaxLife; public Vector3 Color; }
 public struct Tracer { public Vector3 A, B; public float Life, MaxLife; public Vector3 Color; }
 public struct Beam { public Vector3 A, B; public float Life, MaxLife, Width; public Vector3 Color; }

@@ -307,7 +307,7 @@ public sealed class Game : GameWindow
         // Geometry is wound counter-clockwise on its outward faces, so declare CCW as the front face.
         GL.FrontFace(FrontFaceDirection.Ccw);
 
-        _worldShader = new Shader(WorldShader.Vertex, WorldShader.Fragment);
+        _worldShader = new Shader(Shaders.WorldVert, Shaders.WorldFrag);
 
         // Reusable shapes: a unit cube for all box geometry, a unit sphere for
         // pickups, a quad for light shafts.
@@ -334,7 +334,7 @@ public sealed class Game : GameWindow
             new Vertex(new Vector3(1, 1, 0), sn, Vector2.Zero, Vector3.One),
             new Vertex(new Vector3(-1, 1, 0), sn, Vector2.Zero, Vector3.One));
         _shaftQuad = shaft.Build();
-        _shaftShader = new Shader(OtherShaders.ShaftVertex, OtherShaders.ShaftFragment);
+        _shaftShader = new Shader(Shaders.ShaftVert, Shaders.ShaftFrag);
 
         _hud = new Hud();
         _post = new PostFx();

@@ -1,5 +1,4 @@
 using FPS2.Engine;
-using FPS2.Items;
 using FPS2.Monsters;
 using OpenTK.Mathematics;
 
