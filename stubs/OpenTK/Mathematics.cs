@@ -20,12 +20,8 @@ public static class MathHelper
     public static float DegreesToRadians(float degrees) => degrees * (MathF.PI / 180f);
     /// <summary>Clamps n into [min, max].</summary>
     public static float Clamp(float n, float min, float max) => MathF.Max(min, MathF.Min(max, n));
-    /// <summary>Clamps n into [min, max].</summary>
-    public static int Clamp(int n, int min, int max) => Math.Max(min, Math.Min(max, n));
     /// <summary>The larger of two integers.</summary>
     public static int Max(int a, int b) => Math.Max(a, b);
-    /// <summary>The larger of two floats.</summary>
-    public static float Max(float a, float b) => MathF.Max(a, b);
     /// <summary>a + (b - a) * t.</summary>
     public static float Lerp(float a, float b, float t) => a + (b - a) * t;
 }
@@ -43,15 +39,9 @@ public struct Vector2 : IEquatable<Vector2>
 
     /// <summary>Euclidean length.</summary>
     public readonly float Length => MathF.Sqrt(X * X + Y * Y);
-    /// <summary>Squared length.</summary>
-    public readonly float LengthSquared => X * X + Y * Y;
 
     public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.X + b.X, a.Y + b.Y);
     public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.X - b.X, a.Y - b.Y);
-    public static Vector2 operator -(Vector2 a) => new(-a.X, -a.Y);
-    public static Vector2 operator *(Vector2 a, float s) => new(a.X * s, a.Y * s);
-    public static Vector2 operator *(float s, Vector2 a) => new(a.X * s, a.Y * s);
-    public static Vector2 operator /(Vector2 a, float s) => new(a.X / s, a.Y / s);
     public static bool operator ==(Vector2 a, Vector2 b) => a.Equals(b);
     public static bool operator !=(Vector2 a, Vector2 b) => !a.Equals(b);
 
@@ -61,8 +51,6 @@ public struct Vector2 : IEquatable<Vector2>
     public override readonly bool Equals(object? obj) => obj is Vector2 v && Equals(v);
     /// <inheritdoc/>
     public override readonly int GetHashCode() => HashCode.Combine(X, Y);
-    /// <inheritdoc/>
-    public override readonly string ToString() => $"({X}, {Y})";
 }
 
 /// <summary>Two integers; tile coordinates and window sizes.</summary>
@@ -83,8 +71,6 @@ public struct Vector2i : IEquatable<Vector2i>
     public override readonly bool Equals(object? obj) => obj is Vector2i v && Equals(v);
     /// <inheritdoc/>
     public override readonly int GetHashCode() => HashCode.Combine(X, Y);
-    /// <inheritdoc/>
-    public override readonly string ToString() => $"({X}, {Y})";
 }
 
 /// <summary>Three floats; settable fields, so <c>v with { Y = 0 }</c> works.</summary>
@@ -128,9 +114,7 @@ public struct Vector3 : IEquatable<Vector3>
     public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
     public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
     public static Vector3 operator -(Vector3 a) => new(-a.X, -a.Y, -a.Z);
-    public static Vector3 operator *(Vector3 a, Vector3 b) => new(a.X * b.X, a.Y * b.Y, a.Z * b.Z);
     public static Vector3 operator *(Vector3 a, float s) => new(a.X * s, a.Y * s, a.Z * s);
-    public static Vector3 operator *(float s, Vector3 a) => new(a.X * s, a.Y * s, a.Z * s);
     public static Vector3 operator /(Vector3 a, float s) => new(a.X / s, a.Y / s, a.Z / s);
     /// <summary>Row vector times matrix.</summary>
     public static Vector3 operator *(Vector3 v, Matrix3 m) => new(
@@ -146,8 +130,6 @@ public struct Vector3 : IEquatable<Vector3>
     public override readonly bool Equals(object? obj) => obj is Vector3 v && Equals(v);
     /// <inheritdoc/>
     public override readonly int GetHashCode() => HashCode.Combine(X, Y, Z);
-    /// <inheritdoc/>
-    public override readonly string ToString() => $"({X}, {Y}, {Z})";
 }
 
 /// <summary>Four floats; colours and homogeneous points.</summary>
@@ -183,8 +165,6 @@ public struct Vector4 : IEquatable<Vector4>
     public override readonly bool Equals(object? obj) => obj is Vector4 v && Equals(v);
     /// <inheritdoc/>
     public override readonly int GetHashCode() => HashCode.Combine(X, Y, Z, W);
-    /// <inheritdoc/>
-    public override readonly string ToString() => $"({X}, {Y}, {Z}, {W})";
 }
 
 /// <summary>Rotation as a unit quaternion.</summary>
