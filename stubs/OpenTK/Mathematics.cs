@@ -27,7 +27,7 @@ public static class MathHelper
 }
 
 /// <summary>Two floats.</summary>
-public struct Vector2 : IEquatable<Vector2>
+public struct Vector2
 {
     /// <summary>Components.</summary>
     public float X, Y;
@@ -42,15 +42,6 @@ public struct Vector2 : IEquatable<Vector2>
 
     public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.X + b.X, a.Y + b.Y);
     public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.X - b.X, a.Y - b.Y);
-    public static bool operator ==(Vector2 a, Vector2 b) => a.Equals(b);
-    public static bool operator !=(Vector2 a, Vector2 b) => !a.Equals(b);
-
-    /// <inheritdoc/>
-    public readonly bool Equals(Vector2 o) => X == o.X && Y == o.Y;
-    /// <inheritdoc/>
-    public override readonly bool Equals(object? obj) => obj is Vector2 v && Equals(v);
-    /// <inheritdoc/>
-    public override readonly int GetHashCode() => HashCode.Combine(X, Y);
 }
 
 /// <summary>Two integers; tile coordinates and window sizes.</summary>
@@ -74,7 +65,7 @@ public struct Vector2i : IEquatable<Vector2i>
 }
 
 /// <summary>Three floats; settable fields, so <c>v with { Y = 0 }</c> works.</summary>
-public struct Vector3 : IEquatable<Vector3>
+public struct Vector3
 {
     /// <summary>Components.</summary>
     public float X, Y, Z;
@@ -121,19 +112,10 @@ public struct Vector3 : IEquatable<Vector3>
         v.X * m.Row0.X + v.Y * m.Row1.X + v.Z * m.Row2.X,
         v.X * m.Row0.Y + v.Y * m.Row1.Y + v.Z * m.Row2.Y,
         v.X * m.Row0.Z + v.Y * m.Row1.Z + v.Z * m.Row2.Z);
-    public static bool operator ==(Vector3 a, Vector3 b) => a.Equals(b);
-    public static bool operator !=(Vector3 a, Vector3 b) => !a.Equals(b);
-
-    /// <inheritdoc/>
-    public readonly bool Equals(Vector3 o) => X == o.X && Y == o.Y && Z == o.Z;
-    /// <inheritdoc/>
-    public override readonly bool Equals(object? obj) => obj is Vector3 v && Equals(v);
-    /// <inheritdoc/>
-    public override readonly int GetHashCode() => HashCode.Combine(X, Y, Z);
 }
 
 /// <summary>Four floats; colours and homogeneous points.</summary>
-public struct Vector4 : IEquatable<Vector4>
+public struct Vector4
 {
     /// <summary>Components.</summary>
     public float X, Y, Z, W;
@@ -154,17 +136,8 @@ public struct Vector4 : IEquatable<Vector4>
     public static Vector4 operator *(Vector4 a, float s) => new(a.X * s, a.Y * s, a.Z * s, a.W * s);
     /// <summary>Row vector times matrix.</summary>
     public static Vector4 operator *(Vector4 v, Matrix4 m) => Matrix4.From(Num.Vector4.Transform(v.ToNum(), m.ToNum()));
-    public static bool operator ==(Vector4 a, Vector4 b) => a.Equals(b);
-    public static bool operator !=(Vector4 a, Vector4 b) => !a.Equals(b);
 
     internal readonly Num.Vector4 ToNum() => new(X, Y, Z, W);
-
-    /// <inheritdoc/>
-    public readonly bool Equals(Vector4 o) => X == o.X && Y == o.Y && Z == o.Z && W == o.W;
-    /// <inheritdoc/>
-    public override readonly bool Equals(object? obj) => obj is Vector4 v && Equals(v);
-    /// <inheritdoc/>
-    public override readonly int GetHashCode() => HashCode.Combine(X, Y, Z, W);
 }
 
 /// <summary>Rotation as a unit quaternion.</summary>
