@@ -38,10 +38,6 @@ public unsafe class GameWindow : IDisposable
     // GLFW's callbacks carry no state of ours; one window is open at a time.
     private static GameWindow? _current;
     private Window* _window;
-    private Vector2 _scroll;
-    // Keys and buttons pressed and released within one poll stay down for that frame, so a quick
-    // tap still reads as a press; their release lands at the next poll.
-    private readonly List<int> _keyUpLater = new(), _buttonUpLater = new();
 
     /// <summary>Creates the window and makes its context current, so GL works from here on.</summary>
     public GameWindow(GameWindowSettings gameSettings, NativeWindowSettings settings)
@@ -151,18 +147,13 @@ public unsafe class GameWindow : IDisposable
     // This frame's states become last frame's, then GLFW's events write this frame's.
     private void PollInput()
     {
-        Array.Copy(KeyboardState.Down, KeyboardState.Previous, KeyboardState.Down.Length);
-        Array.Copy(MouseState.Down, MouseState.Previous, MouseState.Down.Length);
-        foreach (int k in _keyUpLater) KeyboardState.Down[k] = false;
-        foreach (int b in _buttonUpLater) MouseState.Down[b] = false;
-        _keyUpLater.Clear();
-        _buttonUpLater.Clear();
-        _scroll = Vector2.Zero;
+        KeyboardState.States.NextFrame();
+        MouseState.States.NextFrame();
+        MouseState.ScrollDelta = Vector2.Zero;
         GLFW.PollEvents();
         GLFW.GetCursorPos(_window, out double x, out double y);
         MouseState.X = (float)x;
         MouseState.Y = (float)y;
-        MouseState.ScrollDelta = _scroll;
     }
 
     private static string LastError()
@@ -172,29 +163,18 @@ public unsafe class GameWindow : IDisposable
         return text == null ? $"error {code}" : Marshal.PtrToStringUTF8((nint)text) ?? $"error {code}";
     }
 
-    // action: GLFW_RELEASE 0, GLFW_PRESS 1, GLFW_REPEAT 2.
     [UnmanagedCallersOnly]
-    private static void OnKey(Window* window, int key, int scancode, int action, int mods)
-    {
-        if (_current == null || key < 0 || key >= _current.KeyboardState.Down.Length) return;
-        var kb = _current.KeyboardState;
-        if (action == 0 && kb.Down[key] && !kb.Previous[key]) _current._keyUpLater.Add(key);
-        else kb.Down[key] = action != 0;
-    }
+    private static void OnKey(Window* window, int key, int scancode, int action, int mods) =>
+        _current?.KeyboardState.States.Apply(key, action);
 
     [UnmanagedCallersOnly]
-    private static void OnMouseButton(Window* window, int button, int action, int mods)
-    {
-        if (_current == null || button < 0 || button >= _current.MouseState.Down.Length) return;
-        var ms = _current.MouseState;
-        if (action == 0 && ms.Down[button] && !ms.Previous[button]) _current._buttonUpLater.Add(button);
-        else ms.Down[button] = action != 0;
-    }
+    private static void OnMouseButton(Window* window, int button, int action, int mods) =>
+        _current?.MouseState.States.Apply(button, action);
 
     [UnmanagedCallersOnly]
     private static void OnScroll(Window* window, double x, double y)
     {
-        if (_current != null) _current._scroll += new Vector2((float)x, (float)y);
+        if (_current != null) _current.MouseState.ScrollDelta += new Vector2((float)x, (float)y);
     }
 
     [UnmanagedCallersOnly]

@@ -66,19 +66,19 @@ public enum MouseButton
 public sealed class KeyboardState
 {
     // GLFW_KEY_LAST is 348.
-    internal readonly bool[] Down = new bool[349], Previous = new bool[349];
+    internal readonly ButtonStates States = new(349);
 
     /// <summary>True while the key is held.</summary>
-    public bool IsKeyDown(Keys key) => Down[(int)key];
+    public bool IsKeyDown(Keys key) => States.Down[(int)key];
     /// <summary>True on the first frame the key is held.</summary>
-    public bool IsKeyPressed(Keys key) => Down[(int)key] && !Previous[(int)key];
+    public bool IsKeyPressed(Keys key) => States.Down[(int)key] && !States.Previous[(int)key];
 }
 
 /// <summary>The cursor, the buttons and the wheel, this frame and the frame before.</summary>
 public sealed class MouseState
 {
     // GLFW_MOUSE_BUTTON_LAST is 7.
-    internal readonly bool[] Down = new bool[8], Previous = new bool[8];
+    internal readonly ButtonStates States = new(8);
 
     /// <summary>Cursor X in window coordinates.</summary>
     public float X { get; internal set; }
@@ -88,9 +88,36 @@ public sealed class MouseState
     public Vector2 ScrollDelta { get; internal set; }
 
     /// <summary>True while the button is held.</summary>
-    public bool IsButtonDown(MouseButton button) => Down[(int)button];
+    public bool IsButtonDown(MouseButton button) => States.Down[(int)button];
     /// <summary>True if the button was held the frame before.</summary>
-    public bool WasButtonDown(MouseButton button) => Previous[(int)button];
+    public bool WasButtonDown(MouseButton button) => States.Previous[(int)button];
+}
+
+/// <summary>Keys or buttons, by GLFW code: down this frame and down the frame before.</summary>
+internal sealed class ButtonStates
+{
+    internal readonly bool[] Down, Previous;
+    // Codes pressed and released within one poll stay down for that frame, so a quick tap still
+    // reads as a press; their release lands at the next poll.
+    private readonly List<int> _upLater = new();
+
+    internal ButtonStates(int count) { Down = new bool[count]; Previous = new bool[count]; }
+
+    /// <summary>Starts a frame: this frame's states become last frame's.</summary>
+    internal void NextFrame()
+    {
+        Array.Copy(Down, Previous, Down.Length);
+        foreach (int code in _upLater) Down[code] = false;
+        _upLater.Clear();
+    }
+
+    /// <summary>Applies one GLFW event; action is GLFW_RELEASE 0, GLFW_PRESS 1 or GLFW_REPEAT 2.</summary>
+    internal void Apply(int code, int action)
+    {
+        if (code < 0 || code >= Down.Length) return;
+        if (action == 0 && Down[code] && !Previous[code]) _upLater.Add(code);
+        else Down[code] = action != 0;
+    }
 }
 
 /// <summary>GLFW's C API.</summary>
