@@ -323,7 +323,7 @@ void main()
 
     // Random per-pixel rotation of the kernel, tiled every 4 pixels; the blur pass cleans up
     // the resulting noise.
-    float ang = hash(floor(vUv * uNoiseScale)) * 6.2831853;
+    float ang = hash(floor(fract(vUv * uNoiseScale) * 4.0)) * 6.2831853;
     vec3 rvec = vec3(cos(ang), sin(ang), 0.0);
     vec3 t = normalize(rvec - n * dot(rvec, n));
     mat3 tbn = mat3(t, cross(n, t), n);
@@ -439,9 +439,16 @@ void main()
     /// <summary>Compute the AO term into its own buffer. Call after the world geometry is drawn.</summary>
     public void ComputeAo(Matrix4 projection)
     {
-        // When AO is off, _aoBlurTex keeps whatever it last held, which is white right after
-        // Allocate. Composite still samples it, so stale AO can show if AO is toggled off mid-run.
-        if (!AoEnabled) return;
+        // Composite still samples _aoBlurTex when AO is off, so it is cleared to white (no
+        // occlusion) rather than left holding the last computed AO.
+        if (!AoEnabled)
+        {
+            GL.BindFramebuffer(FramebufferTarget.Framebuffer, _aoBlurFbo);
+            GL.ClearColor(1f, 1f, 1f, 1f);
+            GL.Clear(ClearBufferMask.ColorBufferBit);
+            GL.BindFramebuffer(FramebufferTarget.Framebuffer, _hdrFbo);
+            return;
+        }
 
         GL.Disable(EnableCap.DepthTest);
         GL.Disable(EnableCap.CullFace);

@@ -108,7 +108,7 @@ float pat_tiles(vec2 p){
 }
 float pat_stripes(vec2 p){
     float s = fract((p.x + p.y) * 0.55);
-    return mix(0.72, 1.0, smoothstep(0.45,0.5,s) * smoothstep(1.0,0.95,s+0.5));
+    return mix(0.72, 1.0, smoothstep(0.45,0.5,s) * (1.0 - smoothstep(0.95,1.0,s)));
 }
 float pat_grate(vec2 p){
     p *= 1.3;
@@ -389,7 +389,7 @@ void main()
 
     // Random per-pixel rotation of the kernel, tiled every 4 pixels; the blur pass cleans up
     // the resulting noise.
-    float ang = hash(floor(vUv * uNoiseScale)) * 6.2831853;
+    float ang = hash(floor(fract(vUv * uNoiseScale) * 4.0)) * 6.2831853;
     vec3 rvec = vec3(cos(ang), sin(ang), 0.0);
     vec3 t = normalize(rvec - n * dot(rvec, n));
     mat3 tbn = mat3(t, cross(n, t), n);

@@ -16,17 +16,36 @@ public class GameTests
     }
 
     [Fact]
-    public void ScreenshotHoldsARenderedFrame()
+    public void ScreenshotHoldsARenderedFrameWithStripedWalls()
     {
         string dir = ProgramRunner.NewFolder();
         string shot = Path.Combine(dir, "shot.png");
-        var (code, output) = ProgramRunner.Run(dir, "", new() { ["FPS2_SHOT"] = shot }, underXvfb: true);
+        // Level 16 of the game seed has striped walls; film grain off keeps its noise out of the
+        // wall's brightness.
+        File.WriteAllText(Path.Combine(dir, "settings.json"), "{\"FilmGrain\": false}");
+        var (code, output) = ProgramRunner.Run(dir, "", new()
+        {
+            ["FPS2_SHOT"] = shot, ["FPS2_LEVEL"] = "16", ["FPS2_SETTINGS"] = Path.Combine(dir, "settings.json"),
+        }, underXvfb: true);
 
         Assert.Equal(0, code);
         Assert.Contains("Screenshot saved: " + shot, output);
         var (width, height, rgb) = ReadPng(File.ReadAllBytes(shot));
         Assert.Equal((1280, 720), (width, height));
         Assert.True(rgb.Distinct().Count() > 1000, "the frame is nearly one colour");
+
+        // The wall on the right of the spawn view: stripes darken every other band to 0.72, so
+        // its brightness spreads about twice as wide (about 0.19 of the mean) as a plain wall's.
+        var wall = new List<double>();
+        for (int y = 200; y < 420; y++)
+            for (int x = 900; x < 1250; x++)
+            {
+                int c = rgb[y * width + x];
+                wall.Add(0.3 * (c >> 16 & 255) + 0.59 * (c >> 8 & 255) + 0.11 * (c & 255));
+            }
+        double mean = wall.Average();
+        double spread = Math.Sqrt(wall.Average(v => (v - mean) * (v - mean))) / mean;
+        Assert.True(spread > 0.14, $"the striped wall reads as plain (spread {spread:F3})");
     }
 
     // Reads the RGB PNG that Screenshot writes: one IDAT, filter 0 on every row.
