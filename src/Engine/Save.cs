@@ -79,7 +79,7 @@ public static class SaveManager
         try
         {
             string path = FilePath;
-            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
             File.WriteAllText(path, JsonSerializer.Serialize(state, Options));
         }
         catch (Exception ex)

@@ -57,7 +57,7 @@ public static class SettingsManager
         try
         {
             string path = FilePath;
-            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
             File.WriteAllText(path, JsonSerializer.Serialize(s, Options));
         }
         catch (Exception ex)
