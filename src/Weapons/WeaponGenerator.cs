@@ -268,7 +268,7 @@ public static class WeaponGenerator
         float ringR = barR * 0.66f, tubeR = barR * 0.22f;
         // The tubes stop 0.03 short of the muzzle, leaving room for the fixed muzzle frame at
         // muzzleZ + 0.01 to 0.035.
-        float barrelFrontZ = muzzleZ - 0.03f;
+        float barrelFrontZ = muzzleZ + 0.03f;
         for (int i = 0; i < 6; i++)
         {
             // The angles are 60 degrees apart, starting on +X.
