@@ -133,9 +133,13 @@ public static class LevelGenerator
 
         // If the exit can't be reached over walkable steps, flatten the whole level.
         if (!ExitReachable(level, spawnRoom.CX, spawnRoom.CZ))
+        {
             for (int gx = 0; gx < size; gx++)
                 for (int gz = 0; gz < size; gz++)
                     level.SetFloorHeight(gx, gz, 0);
+            // Every room now stands on storey 0, so lifts built later start from that floor.
+            Array.Clear(elev);
+        }
 
         // Spawn is placed at eye height above the tile centre.
         level.SpawnPos = level.TileCenter(spawnRoom.CX, spawnRoom.CZ) + Vector3.UnitY * 1.7f;
