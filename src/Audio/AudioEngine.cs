@@ -106,8 +106,13 @@ public sealed class AudioEngine : IDisposable
     public void FreeBuffer(int buffer)
     {
         if (!Enabled || buffer == 0) return;
-        // The buffer must not be attached to any pool source at this point, or OpenAL will not
-        // delete it.
+        // A pool source keeps the buffer it last played attached even once stopped, and OpenAL
+        // will not delete an attached buffer, so any such source is stopped and emptied first.
+        foreach (var s in _sources)
+        {
+            AL.GetSource(s, ALGetSourcei.Buffer, out int held);
+            if (held == buffer) { AL.SourceStop(s); AL.Source(s, ALSourcei.Buffer, 0); }
+        }
         _buffers.Remove(buffer);
         AL.DeleteBuffer(buffer);
     }

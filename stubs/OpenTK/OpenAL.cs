@@ -11,7 +11,7 @@ public enum ALSourcef { Pitch = 0x1003, Gain = 0x100A, ReferenceDistance = 0x102
 public enum ALSourcei { Buffer = 0x1009 }
 public enum ALSourceb { SourceRelative = 0x202, Looping = 0x1007 }
 public enum ALSource3f { Position = 0x1004 }
-public enum ALGetSourcei { SourceState = 0x1010 }
+public enum ALGetSourcei { Buffer = 0x1009, SourceState = 0x1010 }
 public enum ALSourceState { Initial = 0x1011, Playing = 0x1012, Paused = 0x1013, Stopped = 0x1014 }
 public enum ALListener3f { Position = 0x1004 }
 public enum ALListenerfv { Orientation = 0x100F }
