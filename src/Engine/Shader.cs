@@ -11,14 +11,23 @@ public sealed class Shader : IDisposable
     public Shader(string vertexSrc, string fragmentSrc)
     {
         int vs = Compile(ShaderType.VertexShader, vertexSrc);
-        int fs = Compile(ShaderType.FragmentShader, fragmentSrc);
+        int fs;
+        // A failed fragment compile would otherwise leave the compiled vertex shader behind.
+        try { fs = Compile(ShaderType.FragmentShader, fragmentSrc); }
+        catch { GL.DeleteShader(vs); throw; }
         Handle = GL.CreateProgram();
         GL.AttachShader(Handle, vs);
         GL.AttachShader(Handle, fs);
         GL.LinkProgram(Handle);
         GL.GetProgram(Handle, GetProgramParameterName.LinkStatus, out int ok);
         if (ok == 0)
-            throw new Exception("Program link error:\n" + GL.GetProgramInfoLog(Handle));
+        {
+            string log = GL.GetProgramInfoLog(Handle);
+            GL.DeleteProgram(Handle);
+            GL.DeleteShader(vs);
+            GL.DeleteShader(fs);
+            throw new Exception("Program link error:\n" + log);
+        }
         // Once linked, the program keeps its own copy of the code, so the shader objects can be
         // detached and deleted.
         GL.DetachShader(Handle, vs);
@@ -46,7 +55,11 @@ public sealed class Shader : IDisposable
         GL.CompileShader(s);
         GL.GetShader(s, ShaderParameter.CompileStatus, out int ok);
         if (ok == 0)
-            throw new Exception($"{type} compile error:\n{GL.GetShaderInfoLog(s)}");
+        {
+            string log = GL.GetShaderInfoLog(s);
+            GL.DeleteShader(s);
+            throw new Exception($"{type} compile error:\n{log}");
+        }
         return s;
     }
 
