@@ -208,6 +208,7 @@ class Program
                     m.TakeDamage(m.Spec.MaxHealth + 1f);
                     if (!m.Alive) killable++;
                 }
+                lvl.Dispose();
             }
             System.Console.WriteLine($"AI sim over {total} monsters: aggro={aggro}, engaged={engaged}, "
                 + $"dealt-damage={hurt}, killable={killable}");
@@ -359,6 +360,7 @@ class Program
                     && (int)(p.Position.Z / 4f) == level.ExitTile.Y);
                 Check(slots.SequenceEqual(all) && !onExitTile,
                     $"level {n}: weapon pickups slots=[{string.Join(",", slots)}], onExitTile={onExitTile}");
+                level.Dispose();
             }
 
             // Every weapon pick-up has a monster within guarding distance.
@@ -375,6 +377,7 @@ class Program
                         return dx * dx + dz * dz <= guard * guard;
                     }));
                 Check(waiting == 0, $"level {n}: {waiting} undefended weapon pickup(s)");
+                level.Dispose();
             }
 
             // The invincibility sphere is a rare find: absent from some levels,
@@ -382,8 +385,12 @@ class Program
             int spheres = 0;
             var sphereIn = new List<int>();
             for (int n = 1; n <= 60; n++)
-                if (LevelGenerator.Generate(1335, n).Pickups.Any(p => p.Kind == PickupKind.Invuln))
+            {
+                var level = LevelGenerator.Generate(1335, n);
+                if (level.Pickups.Any(p => p.Kind == PickupKind.Invuln))
                     { spheres++; if (sphereIn.Count < 8) sphereIn.Add(n); }
+                level.Dispose();
+            }
             // Passes only when the sphere appears on at least one but not all of the 60 levels.
             Check(spheres > 0 && spheres < 60,
                 $"invuln sphere on {spheres}/60 levels (some, not all); e.g. levels {string.Join(",", sphereIn)}");
