@@ -964,14 +964,18 @@ public sealed class Game : GameWindow
         if (_recapOpen)
         {
             _recapTime += dt;
-            // Click (or confirm) after a short delay to continue to the next level.
-            bool confirm = MouseState.IsButtonDown(MouseButton.Left) || kb.IsKeyPressed(Keys.Enter) || kb.IsKeyPressed(Keys.Space);
+            // A fresh click (or confirm) after a short delay continues to the next level; a button
+            // still held from the level does not.
+            bool confirm = (MouseState.IsButtonDown(MouseButton.Left) && !MouseState.WasButtonDown(MouseButton.Left))
+                || kb.IsKeyPressed(Keys.Enter) || kb.IsKeyPressed(Keys.Space);
             if (_recapTime > 0.35f && confirm)
             {
                 // The number goes up before LoadLevel, so the new level's checkpoint records the
                 // next level.
                 _levelNumber++;
                 LoadLevel(_levelNumber);
+                // Eats the confirming click, so it doesn't also fire in the new level.
+                _suppressFire = true;
                 if (!Headless) CursorState = CursorState.Grabbed;
             }
             return;
